@@ -7,6 +7,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
+using Command = Rhino.Commands.Command;
 using static System.FormattableString;
 
 namespace CommandOverlay;

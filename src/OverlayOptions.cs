@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 namespace CommandOverlay;
-public enum OverlayPosition{TopLeft,TopCenter,TopRight,BottomLeft,BottomCenter,BottomRight}
-public enum OverlayIconTheme{Dark,Light}
 public sealed record OverlayOptions
 {
     public bool Enabled{get;init;}=true;
