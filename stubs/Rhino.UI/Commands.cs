@@ -68,6 +68,8 @@ public abstract class Command
 /// <summary>
 /// One of the host's own commands: it echoes its name and each word typed after it to the command
 /// history; _Cancel cancels it, and a word starting with an apostrophe runs that command nested.
+/// SetDisplayMode sets the active viewport's mode from a typed Mode=&lt;name&gt;; the Sel commands
+/// select the document's objects by kind.
 /// </summary>
 sealed class HostCommand(string name) : Command
 {
@@ -76,7 +78,6 @@ sealed class HostCommand(string name) : Command
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
         RhinoApp.WriteLine("Command: " + name);
-        var typed = new List<string>();
         while (Typed.TryDequeue(out var word))
         {
             if (word.Equals("_Cancel", StringComparison.OrdinalIgnoreCase)) return Result.Cancel;
@@ -86,7 +87,9 @@ sealed class HostCommand(string name) : Command
                 continue;
             }
             RhinoApp.WriteLine(word);
-            typed.Add(word.TrimStart('_', '-'));
+            var typed = word.TrimStart('_', '-');
+            if (name == "SetDisplayMode" && typed.StartsWith("Mode=", StringComparison.OrdinalIgnoreCase))
+                doc.Views.ActiveView.ActiveViewport.DisplayMode = new(typed[5..].TrimStart('_'));
         }
         switch (name)
         {
@@ -95,10 +98,6 @@ sealed class HostCommand(string name) : Command
             case "SelMesh": doc.Objects.Select(o => o.ObjectType == ObjectType.Mesh, true); break;
             case "SelPolysrf": doc.Objects.Select(o => o.ObjectType == ObjectType.Brep, true); break;
             case "SelSubD": doc.Objects.Select(o => o.ObjectType == ObjectType.SubD, true); break;
-            case "SetDisplayMode":
-                if (typed.FirstOrDefault(w => w.StartsWith("Mode=", StringComparison.OrdinalIgnoreCase)) is { } chosen)
-                    doc.Views.ActiveView.ActiveViewport.DisplayMode = new(chosen[5..].TrimStart('_'));
-                break;
         }
         return Result.Success;
     }

@@ -21,11 +21,22 @@ public static class RhinoApp
 
     public static void WriteLine(string message) => history.AppendLine(message);
 
+    /// <summary>Starts the host once: the Eto application, and the user's toolbar file opened from disk.</summary>
     internal static void Start()
     {
         if (started) return;
         started = true;
         UI.RhinoEtoApp.Start();
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RhinoHost");
+        var user = Path.Combine(folder, "default.rui");
+        if (!File.Exists(user))
+        {
+            Directory.CreateDirectory(folder);
+            using var source = typeof(RhinoApp).Assembly.GetManifestResourceStream("Rhino.UI.Resources.default.rui")!;
+            using var target = File.Create(user);
+            source.CopyTo(target);
+        }
+        ToolbarFiles.Open(user);
     }
 
     /// <summary>Loads a plug-in: creates its PlugIn, calls OnLoad and registers its commands on success.</summary>
