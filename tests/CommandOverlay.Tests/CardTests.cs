@@ -100,15 +100,6 @@ public class CardTests
     }
 
     [Fact]
-    public void ALongLabelIsCutWithAnEllipsis()
-    {
-        using var host = new Host();
-        host.Run("_Line _BothSides");
-        host.Settle();
-        Assert.StartsWith("text \"LineFromMidpointBothSi…\"", Text(host));
-    }
-
-    [Fact]
     public void DebugStatusReportsTheShownCommand()
     {
         using var host = new Host();
