@@ -65,13 +65,14 @@ sealed class HeadlessPlatform : Platform
 
 /// <summary>
 /// A handler that keeps the values set on it and raises the widget's On&lt;Property&gt;Changed when
-/// one changes, as a real platform does; a window's Close raises Closed, and a started UITimer
+/// one changes, as a real platform does; a window's Close hides it and raises Closed, and a started UITimer
 /// raises Elapsed each time the host pumps its idle loop.
 /// </summary>
 public class HeadlessHandler : DispatchProxy
 {
     static readonly List<UITimer> timers = [];
-    readonly Dictionary<string, object> values = [];
+    /// <summary>Controls start enabled and visible, as on a real platform.</summary>
+    readonly Dictionary<string, object> values = new() { ["Enabled"] = true, ["Visible"] = true };
 
     internal static void Tick()
     {
@@ -85,7 +86,10 @@ public class HeadlessHandler : DispatchProxy
         {
             case "Start" when widget is UITimer timer && !timers.Contains(timer): timers.Add(timer); break;
             case "Stop" when widget is UITimer timer: timers.Remove(timer); break;
-            case "Close" when widget is Window: Raise(widget, "OnClosed"); break;
+            case "Close" when widget is Window:
+                values["Visible"] = false;
+                Raise(widget, "OnClosed");
+                break;
             case ['s', 'e', 't', '_', .. var name] when args.Length == 1:
                 var changed = !Equals(values.GetValueOrDefault(name), args[0]);
                 values[name] = args[0];
