@@ -14,16 +14,16 @@ namespace CommandOverlay.Tests;
 /// </summary>
 sealed class Host : IDisposable
 {
-    public string Config { get; } = Directory.CreateTempSubdirectory("overlay-tests").FullName;
+    public string Config { get; }
     public RhinoDoc Doc { get; }
     public OverlayController Controller => OverlayPlugin.Instance.Controller;
     public string SettingsFile => Path.Combine(Config, "talroLin", "CommandOverlay", "settings.json");
     public IReadOnlyList<string> Frame => Doc.Views.ActiveView.LastFrame;
 
-    public Host(Action<string> before = null)
+    public Host(string config = null)
     {
+        Config = config ?? Directory.CreateTempSubdirectory("overlay-tests").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
-        before?.Invoke(Config);
         Doc = RhinoDoc.Create();
         Assert.Equal(LoadReturnCode.Success, RhinoApp.LoadPlugIn(Path.Combine(AppContext.BaseDirectory, "CommandOverlay.dll")));
     }
