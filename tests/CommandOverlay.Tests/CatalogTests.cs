@@ -25,6 +25,22 @@ public class CatalogTests
     }
 
     [Fact]
+    public void TheIconThemeChoosesTheLightOrDarkDrawing()
+    {
+        using var host = new Host();
+        string Bitmap() => host.Frame.Single(l => l.StartsWith("bitmap "));
+        host.Run("_Join");
+        host.Settle();
+        var dark = Bitmap();
+        host.Controller.ApplyOptions(host.Controller.Options with { IconTheme = OverlayIconTheme.MatchOverlay, Dark = false }, host.Doc);
+        host.Settle();
+        Assert.NotEqual(dark, Bitmap());
+        host.Run("-_CommandOverlay _Dark");
+        host.Settle();
+        Assert.Equal(dark, Bitmap());
+    }
+
+    [Fact]
     public void SelectedMeshesChooseTheMeshVariant()
     {
         using var host = new Host();
