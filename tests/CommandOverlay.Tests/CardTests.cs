@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Rhino;
 using Rhino.Commands;
 using Xunit;
@@ -7,8 +6,6 @@ namespace CommandOverlay.Tests;
 
 public class CardTests
 {
-    static string Text(Host host) => host.Frame.SingleOrDefault(l => l.StartsWith("text "));
-
     [Fact]
     public void ACommandShowsItsCardWithIconInTheActiveView()
     {
@@ -16,7 +13,7 @@ public class CardTests
         Assert.True(host.Run("_Join"));
         host.Settle();
         Assert.StartsWith("card 300x50 centre 1040,35", host.Frame[0]);
-        Assert.StartsWith("text \"Join\"", Text(host));
+        Assert.StartsWith("text \"Join\"", host.Label);
         var bitmap = host.Frame.Single(l => l.StartsWith("bitmap 40x40 at 900,15 file "));
         Assert.True(File.Exists(bitmap[(bitmap.IndexOf(" file ") + 6)..]));
     }
@@ -60,7 +57,7 @@ public class CardTests
         host.Run("-_CommandOverlay _TopLeft");
         host.Settle();
         Assert.Equal("Line", host.Controller.CurrentCommand);
-        Assert.StartsWith("text \"Line\"", Text(host));
+        Assert.StartsWith("text \"Line\"", host.Label);
     }
 
     [Fact]
@@ -79,7 +76,7 @@ public class CardTests
         using var host = new Host();
         host.Run("-_CommandOverlay _Preview");
         host.Settle();
-        Assert.StartsWith("text \"Join\"", Text(host));
+        Assert.StartsWith("text \"Join\"", host.Label);
         Assert.InRange(host.Controller.Expires - DateTime.UtcNow, TimeSpan.FromSeconds(4.5), TimeSpan.FromSeconds(5));
         host.Run("_CommandOverlayOff");
         host.Run("-_CommandOverlay _Preview");
@@ -105,7 +102,7 @@ public class CardTests
         using var host = new Host();
         host.Run("_Join");
         host.Settle();
-        var status = JsonDocument.Parse(host.Controller.DebugStatus()).RootElement;
+        var status = host.Status;
         Assert.Equal("Join", status.GetProperty("command").GetString());
         Assert.Equal("Join", status.GetProperty("displayedLabel").GetString());
         Assert.True(status.GetProperty("visible").GetBoolean());

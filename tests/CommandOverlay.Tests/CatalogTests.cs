@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Xunit;
@@ -9,19 +8,15 @@ public class CatalogTests
 {
     const string LineBothSidesIcon = "3f0e2a10-0000-4000-8000-000000000004";
 
-    static JsonElement Status(Host host) => JsonDocument.Parse(host.Controller.DebugStatus()).RootElement;
-    static string Text(Host host) => host.Frame.SingleOrDefault(l => l.StartsWith("text "));
-    static string UserToolbarFile(Host host) => Path.Combine(host.Config, "RhinoHost", "default.rui");
-
     [Fact]
     public void ATypedOptionPicksTheVariantsCaptionAndDrawing()
     {
         using var host = new Host();
         host.Run("_Line _BothSides");
         host.Settle();
-        Assert.StartsWith("text \"LineFromMidpointBothSi…\"", Text(host));
-        Assert.Equal(LineBothSidesIcon, Status(host).GetProperty("iconId").GetString());
-        Assert.Equal("observed options", Status(host).GetProperty("selectionSource").GetString());
+        Assert.StartsWith("text \"LineFromMidpointBothSi…\"", host.Label);
+        Assert.Equal(LineBothSidesIcon, host.Status.GetProperty("iconId").GetString());
+        Assert.Equal("observed options", host.Status.GetProperty("selectionSource").GetString());
     }
 
     [Fact]
@@ -47,11 +42,11 @@ public class CatalogTests
         host.Doc.Objects.Add(ObjectType.Mesh);
         host.Doc.Objects.Add(ObjectType.Curve);
         host.Run("_Join");
-        Assert.Equal("3f0e2a10-0000-4000-8000-000000000001", Status(host).GetProperty("iconId").GetString());
+        Assert.Equal("3f0e2a10-0000-4000-8000-000000000001", host.Status.GetProperty("iconId").GetString());
         host.Run("_SelMesh");
         host.Run("_Join");
-        Assert.Equal("3f0e2a10-0000-4000-8000-000000000002", Status(host).GetProperty("iconId").GetString());
-        Assert.Equal("Mesh", Status(host).GetProperty("geometry").GetString());
+        Assert.Equal("3f0e2a10-0000-4000-8000-000000000002", host.Status.GetProperty("iconId").GetString());
+        Assert.Equal("Mesh", host.Status.GetProperty("geometry").GetString());
     }
 
     [Fact]
@@ -63,7 +58,7 @@ public class CatalogTests
         Assert.Null(host.Controller.CurrentCommand);
         viewport.DisplayMode = new DisplayModeDescription("Shaded");
         Assert.Equal("ShadedViewport", host.Controller.CurrentLabel);
-        Assert.Equal("display state", Status(host).GetProperty("selectionSource").GetString());
+        Assert.Equal("display state", host.Status.GetProperty("selectionSource").GetString());
         Assert.InRange(host.Controller.Expires - DateTime.UtcNow, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(6));
     }
 
@@ -84,7 +79,7 @@ public class CatalogTests
         using var host = new Host();
         host.Run("-_CommandOverlay _Modern");
         host.Run("_Line _BothSides");
-        Assert.Equal("modern:line-both-sides", Status(host).GetProperty("iconId").GetString());
+        Assert.Equal("modern:line-both-sides", host.Status.GetProperty("iconId").GetString());
     }
 
     [Fact]
@@ -92,14 +87,14 @@ public class CatalogTests
     {
         using var host = new Host();
         host.Run("_Circle");
-        Assert.Equal("native:Circle", Status(host).GetProperty("macroId").GetString());
+        Assert.Equal("native:Circle", host.Status.GetProperty("macroId").GetString());
     }
 
     [Fact]
     public void RefreshPicksUpAChangedFileOnDiskWhichWinsOverTheShippedOne()
     {
         using var host = new Host();
-        var file = UserToolbarFile(host);
+        var file = Host.UserToolbarFile(host.Config);
         File.WriteAllText(file, File.ReadAllText(file).Replace("Line from midpoint, both sides", "Line both ways"));
         host.Run("_Line _BothSides");
         Assert.Equal("LineFromMidpointBothSides", host.Controller.CurrentLabel);
@@ -117,10 +112,10 @@ public class CatalogTests
     public void AToolbarFileThatFailsToParseIsReportedAndTheRestStillLoads()
     {
         using var host = new Host();
-        File.WriteAllText(UserToolbarFile(host), "<RhinoUI");
+        File.WriteAllText(Host.UserToolbarFile(host.Config), "<RhinoUI");
         host.Run("-_CommandOverlay _Refresh");
-        Assert.StartsWith("default.rui: ", Status(host).GetProperty("catalogError").GetString());
+        Assert.StartsWith("default.rui: ", host.Status.GetProperty("catalogError").GetString());
         host.Run("_Line _BothSides");
-        Assert.Equal(LineBothSidesIcon, Status(host).GetProperty("iconId").GetString());
+        Assert.Equal(LineBothSidesIcon, host.Status.GetProperty("iconId").GetString());
     }
 }

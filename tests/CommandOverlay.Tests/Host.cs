@@ -1,3 +1,4 @@
+using System.Text.Json;
 using CommandOverlay;
 using Rhino;
 using Rhino.PlugIns;
@@ -19,6 +20,12 @@ sealed class Host : IDisposable
     public OverlayController Controller => OverlayPlugin.Instance.Controller;
     public string SettingsFile => Path.Combine(Config, "talroLin", "CommandOverlay", "settings.json");
     public IReadOnlyList<string> Frame => Doc.Views.ActiveView.LastFrame;
+    /// <summary>The label line of the active view's last frame.</summary>
+    public string Label => Frame.SingleOrDefault(l => l.StartsWith("text "));
+    public JsonElement Status => JsonDocument.Parse(Controller.DebugStatus()).RootElement;
+
+    /// <summary>The user's toolbar file that the host opens at start, under a user folder.</summary>
+    public static string UserToolbarFile(string config) => Path.Combine(config, "RhinoHost", "default.rui");
 
     public Host(string config = null)
     {

@@ -9,12 +9,10 @@ public class ToolbarTests
 {
     const string Flag = "ToolbarButtonInserted";
 
-    static string UserFile(string config) => Path.Combine(config, "RhinoHost", "default.rui");
-
     /// <summary>The left and right scripts of each button of the user's top toolbar, as saved on disk.</summary>
     static string[] Buttons(string config)
     {
-        var root = XDocument.Load(UserFile(config)).Root;
+        var root = XDocument.Load(Host.UserToolbarFile(config)).Root;
         string Script(XElement item, string side) =>
             (string)root.Element("macros").Elements().FirstOrDefault(m => (string)m.Attribute("guid") == (string)item.Element(side))?.Element("script");
         return root.Element("tool_bars").Element("tool_bar").Elements("tool_bar_item")
@@ -54,17 +52,17 @@ public class ToolbarTests
         var config = Directory.CreateTempSubdirectory("overlay-tests").FullName;
         using (var shipped = typeof(RhinoApp).Assembly.GetManifestResourceStream("Rhino.UI.Resources.default.rui"))
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(UserFile(config)));
-            File.WriteAllText(UserFile(config), new StreamReader(shipped).ReadToEnd().Replace("dock_location=\"Top\"", "dock_location=\"Left\""));
+            Directory.CreateDirectory(Path.GetDirectoryName(Host.UserToolbarFile(config)));
+            File.WriteAllText(Host.UserToolbarFile(config), new StreamReader(shipped).ReadToEnd().Replace("dock_location=\"Top\"", "dock_location=\"Left\""));
         }
-        var written = File.ReadAllText(UserFile(config));
+        var written = File.ReadAllText(Host.UserToolbarFile(config));
         using var host = new Host(config);
         var idle = typeof(RhinoApp).GetField(nameof(RhinoApp.Idle), BindingFlags.Static | BindingFlags.NonPublic);
         for (var i = 0; i < 20; i++) RhinoApp.Wait();
         Assert.NotNull(idle.GetValue(null));
         RhinoApp.Wait();
         Assert.Null(idle.GetValue(null));
-        Assert.Equal(written, File.ReadAllText(UserFile(config)));
+        Assert.Equal(written, File.ReadAllText(Host.UserToolbarFile(config)));
         Assert.False(OverlayPlugin.Instance.Settings.GetBool(Flag, false));
     }
 }
