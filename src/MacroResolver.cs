@@ -65,7 +65,7 @@ public sealed class MacroResolver {
     // Stops two short of the end so a key followed by "=" always has a value to read.
     for (int index = 0; index + 2 < tokens.Length; index++)
       if (tokens[index] == key && tokens[index + 1] == "=")
-        return tokens[index + 2].Replace(" ", "").Replace("-", "");
+        return tokens[index + 2].Trim('"').Replace(" ", "").Replace("-", "").ToLowerInvariant();
     return null;
   }
   // Whole-word Rhino terms avoid false positives like "csurf"/"subdivide" while
@@ -110,7 +110,8 @@ public sealed class MacroResolver {
     while (pi < pattern.Length && oi < observed.Length) {
       if (pattern[pi] is "pause" or "multipause") {
         pi++;
-        while (oi < observed.Length && (observed[oi].Contains(',') || double.TryParse(observed[oi], out _))) oi++;
+        while (oi < observed.Length && (observed[oi].Contains(',') || double.TryParse(observed[oi], System.Globalization.NumberStyles.Float,
+          System.Globalization.CultureInfo.InvariantCulture, out _))) oi++;
       } else if (pattern[pi] == observed[oi]) {
         pi++; oi++;
       } else return false;

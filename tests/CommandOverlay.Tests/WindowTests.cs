@@ -32,6 +32,9 @@ public class WindowTests
         Assert.Equal((700, 700, 700), (controller.Options.OffsetY, sliders[1].Value, sliders[1].MaxValue));
         dropDowns[0].SelectedIndex = 1;
         Assert.True(controller.Options.ModernIcons);
+        Assert.Equal(2, dropDowns[1].SelectedIndex);
+        dropDowns[1].SelectedIndex = 0;
+        Assert.Equal(OverlayIconTheme.MatchOverlay, controller.Options.IconTheme);
         dropDowns[1].SelectedIndex = 1;
         Assert.Equal(OverlayIconTheme.Light, controller.Options.IconTheme);
         dropDowns[2].SelectedIndex = 1;
