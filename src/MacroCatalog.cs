@@ -106,8 +106,8 @@ internal sealed class MacroCatalog
                 entries[key] = entry;
             }
             int seen = 0;
-            foreach (var ui in uiResources.Where(n => n.EndsWith(".rui")))
-                using (var stream = this.ui.GetManifestResourceStream(ui)!)
+            foreach (var resource in uiResources.Where(n => n.EndsWith(".rui")))
+                using (var stream = ui.GetManifestResourceStream(resource)!)
                     foreach (var entry in ParseRui(stream)) { Add(entry); seen++; }
             // A file that fails to open or parse is recorded in LastError and skipped; the rest
             // still load.

@@ -98,16 +98,16 @@ namespace CommandOverlay
                 object sourceCollection;
                 if (modern)
                 {
-                    Type controllerType = rhinoUI.GetType("Rhino.UI.Internal.TabPanels.IO.RuiCache");
-                    object cache = controllerType.GetProperty("GlobalInstance", Flags).GetValue(null);
-                    MethodInfo tryFile = controllerType.GetMethods(Flags)
+                    Type cacheType = rhinoUI.GetType("Rhino.UI.Internal.TabPanels.IO.RuiCache");
+                    object cache = cacheType.GetProperty("GlobalInstance", Flags).GetValue(null);
+                    MethodInfo tryFile = cacheType.GetMethods(Flags)
                         .Single(m => m.Name == "TryGetRuiFile" && m.GetParameters()[0].ParameterType == typeof(Guid));
                     object[] fileArguments = { FileId, null };
                     if (!(tryFile.Invoke(cache, fileArguments) is bool fileFound && fileFound))
                         return false;
                     object[] toolbarArguments = { ToolbarId, null };
                     if (!(fileArguments[1].GetType().GetMethod("TryGetToolbar", Flags)
-                        .Invoke(fileArguments[1], toolbarArguments) is bool bFound && bFound))
+                        .Invoke(fileArguments[1], toolbarArguments) is bool toolbarFound && toolbarFound))
                         return false;
                     sourceCollection = toolbarArguments[1];
                 }
