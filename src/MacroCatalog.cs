@@ -215,7 +215,7 @@ internal sealed class MacroCatalog
             yield return new MacroEntry
             {
                 Family = RhinoApp.ExeVersion >= 9 ? "Modern" : "Classic",
-                MacroId = (string?)item.Attribute("guid") ?? "",
+                MacroId = id,
                 LibraryId = (string?)root.Attribute("guid") ?? "",
                 IconId = bitmap,
                 Command = tokens[0],

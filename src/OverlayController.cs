@@ -161,11 +161,10 @@ public sealed class OverlayController : IDisposable
 
     void Observe()
     {
-        var before = history;
         var after = RhinoApp.CommandHistoryWindowText;
         // Only the text added since the last read is parsed. The stored history is updated even
         // with no running command so that later deltas start from now.
-        var added = MacroSyntax.Delta(before, after);
+        var added = MacroSyntax.Delta(history, after);
         history = after;
         if (running.Count == 0) return;
         var frame = running[^1];
@@ -387,8 +386,7 @@ public sealed class OverlayController : IDisposable
         if (option == "Preview")
         {
             if (!IsEnabled) return;
-            var now = DateTime.UtcNow;
-            Expires = now.AddSeconds(5);
+            Expires = DateTime.UtcNow.AddSeconds(5);
             // Preview shows a fixed sample command for five seconds without adding it to the
             // running stack.
             Resolve(new Frame { Name = "Join", Doc = doc.RuntimeSerialNumber });

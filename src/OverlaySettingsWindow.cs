@@ -143,11 +143,11 @@ namespace CommandOverlay
             content.AddRow(timingGroup);
             // A null control that scales both ways takes up the spare height, which pins the
             // status line and the buttons to the bottom.
-            content.Add((Control)null, true, true);
+            content.Add(null, true, true);
             content.AddRow(status);
             content.AddRow(new TableLayout { Spacing = new Size(8, 0), Rows =
             {
-                new TableRow(new TableCell((Control)null, true), (TableCell)preview, (TableCell)close)
+                new TableRow(new TableCell(null, true), (TableCell)preview, (TableCell)close)
             }});
             Content = content;
 

@@ -59,7 +59,7 @@ namespace CommandOverlay
                 return false;
             // Each dock bar list entry is a pair whose second element is the bar.
             object[] bars = List(dockType.GetMethod("GetDockBarList", Flags)?.Invoke(null, null))
-                .Select(p => Get(p, "Item2")).Where(p => p != null).Cast<object>().ToArray();
+                .Select(p => Get(p, "Item2")).Where(p => p != null).ToArray();
             var candidates = new List<object>();
             foreach (object bar in bars)
             {
