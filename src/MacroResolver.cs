@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Rhino;
-
 namespace CommandOverlay;
 
 public sealed class MacroResolver {

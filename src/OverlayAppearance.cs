@@ -1,5 +1,4 @@
 using Rhino.Display;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using System;
 using System.Drawing;

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Eto.Drawing;
 using Eto.Forms;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Command = Rhino.Commands.Command;
-using static System.FormattableString;
 
 namespace CommandOverlay;
 

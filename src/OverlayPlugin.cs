@@ -1,8 +1,5 @@
 using System;
 using Rhino;
-using Rhino.Commands;
-using Rhino.Input;
-using Rhino.Input.Custom;
 using Rhino.PlugIns;
 
 namespace CommandOverlay;
