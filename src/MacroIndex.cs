@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 
 namespace CommandOverlay;
 
@@ -31,7 +32,7 @@ public sealed class MacroEntry
     // !/'/_ switch echo off and # marks a comment, all of which run a command once;
     // * turns one into a loop, which is what makes a script a repeat.
     [JsonIgnore]
-    public bool Repeats => System.Text.RegularExpressions.Regex.IsMatch(Script, @"(?:^|\s)[!\'_#%-]*\*");
+    public bool Repeats => Regex.IsMatch(Script, @"(?:^|\s)[!\'_#%-]*\*");
 
     [JsonIgnore]
     public string[] Contexts { get; set; } = Array.Empty<string>();
@@ -56,8 +57,8 @@ public static class MacroSyntax
     /// A token is a quoted string with backslash escapes, a run without whitespace or =, or a lone
     /// =.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex Lex = new("\"(?:[^\"\\\\]|\\\\.)*\"|[^\\s=]+|=",
-        System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly Regex Lex = new("\"(?:[^\"\\\\]|\\\\.)*\"|[^\\s=]+|=",
+        RegexOptions.Compiled);
 
     public static string[] Parse(string source)
     {
@@ -66,7 +67,7 @@ public static class MacroSyntax
         {
             // Whole comment lines are skipped; a later ; token ends only the rest of its own line.
             if (line.TrimStart().StartsWith(';')) continue;
-            foreach (System.Text.RegularExpressions.Match m in Lex.Matches(line))
+            foreach (Match m in Lex.Matches(line))
             {
                 var token = m.Value;
                 if (token.StartsWith(';')) break;
@@ -108,7 +109,7 @@ public static class MacroSyntax
             if (row.Length == 0) continue;
             if (row.All(t => t == "=" || known.Contains(t) || double.TryParse(t, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out _)
-                || System.Text.RegularExpressions.Regex.IsMatch(t, @"^w?-?[\d.]+,-?[\d.]+(?:,-?[\d.]+)?$")))
+                || Regex.IsMatch(t, @"^w?-?[\d.]+,-?[\d.]+(?:,-?[\d.]+)?$")))
                 tokens.AddRange(row);
         }
         return tokens.ToArray();

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace CommandOverlay;
 
 public sealed class MacroResolver {
@@ -48,7 +50,7 @@ public sealed class MacroResolver {
     // The repeat marker is not a token, so the raw macro text is checked for an asterisk at a word
     // start after optional prefix characters; only entries with the same repeat flag count.
     var matches = Candidates(command, modern).Where(e => e.Tokens.SequenceEqual(tokens) &&
-      e.Repeats == System.Text.RegularExpressions.Regex.IsMatch(macro, @"(?:^|\s)[!'_#%-]*\*"));
+      e.Repeats == Regex.IsMatch(macro, @"(?:^|\s)[!'_#%-]*\*"));
     return UniqueIcon(ForGeometry(matches, geometry));
   }
   public MacroEntry DisplayMode(string mode, bool modern) {
@@ -70,12 +72,12 @@ public sealed class MacroResolver {
   public static string[] GeometryContexts(string label, string toolbar) {
     string[] Detect(string text) {
       var result = new List<string>();
-      if (System.Text.RegularExpressions.Regex.IsMatch(text, @"\bsubd\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) result.Add("SubD");
-      if (System.Text.RegularExpressions.Regex.IsMatch(text, @"\bmesh(?:es)?\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) result.Add("Mesh");
-      if (System.Text.RegularExpressions.Regex.IsMatch(text,
+      if (Regex.IsMatch(text, @"\bsubd\b", RegexOptions.IgnoreCase)) result.Add("SubD");
+      if (Regex.IsMatch(text, @"\bmesh(?:es)?\b", RegexOptions.IgnoreCase)) result.Add("Mesh");
+      if (Regex.IsMatch(text,
         @"\b(?:brep|surface|surfaces|solid|solids|polysurface|polysrf|srf)\b",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase)) result.Add("Brep");
-      if (System.Text.RegularExpressions.Regex.IsMatch(text, @"\bcurves?\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) result.Add("Curve");
+        RegexOptions.IgnoreCase)) result.Add("Brep");
+      if (Regex.IsMatch(text, @"\bcurves?\b", RegexOptions.IgnoreCase)) result.Add("Curve");
       return result.ToArray();
     }
     var own = Detect(label);
